@@ -16,7 +16,7 @@ namespace WhatBeeped.Diagnostics
     /// </summary>
     public static class CrashReporter
     {
-        private const string CrashEndpoint = "https://reports.example/crash_api.php";
+        private static string CrashEndpoint => Environment.GetEnvironmentVariable("CRASH_REPORT_ENDPOINT") ?? "https://reports.example/crash_api.php";
         private const string CrashSecret = "YOUR_CRASH_REPORT_SECRET";
         private const string AppName = "What Beeped?";
         
