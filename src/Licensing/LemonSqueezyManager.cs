@@ -81,7 +81,7 @@ namespace WhatBeeped.Licensing
                 File.WriteAllText(LicenseFilePath, key, Encoding.UTF8);
             }
             catch { }
-            return (true, "Thank you for supporting What Beeped? Your license is now active.");
+            return (true, "Thank you! Your license is now active.");
         }
     }
 }
