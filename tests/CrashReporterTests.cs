@@ -5,8 +5,9 @@ namespace WhatBeeped.Tests;
 
 public class CrashReporterTests : TestEnvironment
 {
-    private string[] PendingReports() =>
-        Directory.Exists(Path.Combine(AppDataDir, "pending_crashes")) ? Directory.GetFiles(Path.Combine(AppDataDir, "pending_crashes"), "crash_*.json") : Array.Empty<string>();
+    private string PendingDir => Path.Combine(AppDataDir, "pending_crashes");
+
+    private string[] PendingReports() => Directory.Exists(PendingDir) ? Directory.GetFiles(PendingDir, "crash_*.json") : Array.Empty<string>();
 
     private static async Task<bool> WaitUntilAsync(Func<bool> condition)
     {

@@ -18,7 +18,7 @@ public abstract class TestEnvironment : IAsyncLifetime
     protected string ReceivedDir => Path.Combine(Root, "received");
     private readonly List<WebApplication> _servers = new();
 
-    public virtual Task InitializeAsync()
+    public Task InitializeAsync()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "config")).FullName);
         return Task.CompletedTask;

@@ -22,7 +22,7 @@ namespace WhatBeeped.Diagnostics
         
         private const string AppVersion = "1.1.6";
 
-        private static string AppDataDir
+        internal static string AppDataDir
         {
             get
             {

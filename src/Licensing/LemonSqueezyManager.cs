@@ -6,6 +6,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
+using WhatBeeped.Diagnostics;
 
 namespace WhatBeeped.Licensing
 {
@@ -25,7 +26,7 @@ namespace WhatBeeped.Licensing
         /// </summary>
         private static string ApiBase => Environment.GetEnvironmentVariable("LICENSE_API_URL") ?? "https://api.lemonsqueezy.com";
 
-        private static string LicenseFilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WhatBeeped", "license_key.txt");
+        private static string LicenseFilePath => Path.Combine(CrashReporter.AppDataDir, "license_key.txt");
 
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
 
@@ -77,7 +78,6 @@ namespace WhatBeeped.Licensing
             CurrentLicense.LicenseKey = key;
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(LicenseFilePath)!);
                 File.WriteAllText(LicenseFilePath, key, Encoding.UTF8);
             }
             catch { }
