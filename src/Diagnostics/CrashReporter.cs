@@ -4,6 +4,7 @@ using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
@@ -355,8 +356,14 @@ namespace WhatBeeped.Diagnostics
 
         private static bool _isPromptShowing = false;
 
+        /// <summary>
+        /// Lets one upload run at a time, so uploads started together don't send the same files.
+        /// </summary>
+        private static readonly SemaphoreSlim UploadLock = new SemaphoreSlim(1, 1);
+
         private static async Task UploadAllPendingReportsAsync()
         {
+            await UploadLock.WaitAsync();
             try
             {
                 if (!Directory.Exists(PendingCrashDir)) return;
@@ -370,6 +377,7 @@ namespace WhatBeeped.Diagnostics
                 }
             }
             catch { }
+            finally { UploadLock.Release(); }
         }
 
         /// <summary>
