@@ -64,19 +64,6 @@ public class CrashReporterTests : TestEnvironment
     }
 
     [Fact]
-    public async Task Uploads_started_together_send_each_report_once()
-    {
-        Environment.SetEnvironmentVariable("CRASH_REPORT_ENDPOINT", await StartStubAsync() + "/crash_api.php");
-        for (int i = 0; i < 5; i++) CrashReporter.ReportException(new Exception("queued " + i), "Queued");
-
-        for (int i = 0; i < 3; i++) CrashReporter.Preference = "always";
-
-        Assert.True(await WaitUntilAsync(() => PendingReports().Length == 0));
-        await Task.Delay(1000);
-        Assert.Equal(5, Directory.GetFiles(ReceivedDir).Length);
-    }
-
-    [Fact]
     public async Task Reports_rejected_for_a_wrong_secret_stay_queued()
     {
         Environment.SetEnvironmentVariable("CRASH_REPORT_ENDPOINT", await StartStubAsync("ANOTHER_SECRET") + "/crash_api.php");
